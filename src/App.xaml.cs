@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace CHupdater
+{
+    public partial class App : Application
+    {
+    }
+}
