@@ -100,7 +100,7 @@ namespace CHupdater
                     _canStartUpdate = true;
                     OnPropertyChanged("CanStartUpdate");
                     // Start the update process immediately
-                    _ = Task.Run(async () =>
+                    _ = Dispatcher.InvokeAsync(async () =>
                     {
                         await PerformUpdateAsync();
                     });
