@@ -26,7 +26,7 @@ namespace CHupdater
         private string _timeRemainingText;
         private bool _canStartUpdate = true;
         private bool _canCancel = true;
-        private Visibility _warningVisibility;
+        private Visibility _warningVisibility = Visibility.Collapsed;
         private ObservableCollection<string> _statusMessages;
         private DispatcherTimer _progressTimer;
         private DateTime _startTime;
