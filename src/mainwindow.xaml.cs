@@ -97,12 +97,22 @@ namespace CHupdater
                 if (isElevated)
                 {
                     AddStatusMessage("🚀 Starting update immediately (elevated restart)");
-                    _canStartUpdate = true;
+                    _canStartUpdate = false;
+                    _canCancel = false;
                     OnPropertyChanged("CanStartUpdate");
+                    OnPropertyChanged("CanCancel");
                     // Start the update process immediately
                     _ = Dispatcher.InvokeAsync(async () =>
                     {
-                        await PerformUpdateAsync();
+                        try
+                        {
+                            await PerformUpdateAsync();
+                        }
+                        catch
+                        {
+                            _canCancel = true;
+                            OnPropertyChanged("CanCancel");
+                        }
                     });
                 }
             }
