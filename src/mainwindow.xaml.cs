@@ -937,18 +937,16 @@ namespace CHupdater
                 
                 // Build command line from all current arguments
                 var args = Environment.GetCommandLineArgs();
-                var newArgs = string.Join(" ", args.Skip(1).Select(arg => $"\"{arg}\""));
+                var newArgs = args.Skip(1).ToList();
                 
                 // Launch from temp directory
-                var startInfo = new ProcessStartInfo
+                var startInfo = new ProcessStartInfo(tempExePath, newArgs)
                 {
-                    FileName = tempExePath,
-                    Arguments = newArgs,
                     WorkingDirectory = tempDir,
                     UseShellExecute = true
                 };
                 
-                LogToFile($"Starting updater from temp directory with args: {newArgs}");
+                LogToFile($"Starting updater from temp directory with args: {string.Join(" ", newArgs)}");
                 Process.Start(startInfo);
                 
                 // Exit this instance
@@ -1052,22 +1050,21 @@ namespace CHupdater
                 
                 // Build command line from all current arguments
                 var args = Environment.GetCommandLineArgs();
-                // GetCommandLineArgs returns arguments with their quotes removed. Each one is
-                // re-quoted so that paths with spaces survive as single arguments.
-                var newArgs = string.Join(" ", args.Skip(1).Select(arg => $"\"{arg}\""));
+                // GetCommandLineArgs returns arguments with their quotes removed. ArgumentList
+                // quotes and escapes each one, so paths with spaces or a trailing backslash
+                // survive as single arguments.
+                var newArgs = args.Skip(1).ToList();
                 // The new instance sees this flag and begins the update right after parsing its
                 // arguments.
-                newArgs += " --elevated"; // Add flag to indicate this is an elevated restart
+                newArgs.Add("--elevated"); // Add flag to indicate this is an elevated restart
                 
-                var startInfo = new ProcessStartInfo
+                var startInfo = new ProcessStartInfo(currentExePath, newArgs)
                 {
-                    FileName = currentExePath,
-                    Arguments = newArgs,
                     UseShellExecute = true,
                     Verb = "runas" // This triggers UAC prompt
                 };
                 
-                LogToFile($"Restarting updater with elevated rights: {currentExePath} {newArgs}");
+                LogToFile($"Restarting updater with elevated rights: {currentExePath} {string.Join(" ", newArgs)}");
                 AddStatusMessage("🔄 Restarting with elevated rights...");
                 AddStatusMessage("⚠️ Please approve the UAC prompt to continue the update");
                 
