@@ -384,12 +384,12 @@ namespace CHupdater
                 // Backup current files (skip if files are locked)
                 SetCurrentStep("Creating backup of current installation...");
                 SetProgress(30);
-                await CreateBackupAsync();
+                await Task.Run(CreateBackupAsync);
                 
                 // Extract update files
                 SetCurrentStep("Extracting update files...");
                 SetProgress(40);
-                await ExtractUpdateAsync();
+                await Task.Run(ExtractUpdateAsync);
                 
                 SetCurrentStep("Verifying update installation...");
                 SetProgress(80);
