@@ -879,8 +879,7 @@ namespace CHupdater
                 if (parts.Length >= 3)
                 {
                     // Extract the last version (after the final underscore)
-                    var lastVersion = parts[parts.Length - 1];
-                    return lastVersion;
+                    return parts[parts.Length - 1];
                 }
                 
                 return "Unknown";
